@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Forms;
 using Microsoft.Win32;
 
 namespace SyteRen
@@ -10,7 +11,7 @@ namespace SyteRen
     {
         private ILog log;
 
-        // Marketing name, fixed CLSID and product key prefix of each named add-in, at its AddinCommandName's value.
+        // Marketing name, fixed CLSID and product key prefix, at each AddinCommandName's value.
         private static readonly string[][] addinTable =
         {
             null,
@@ -39,25 +40,28 @@ namespace SyteRen
             this.log = log;
         }
 
-        /// <summary>
-        /// For an add-in without a row every string is empty, so Main can still trace it.
-        /// </summary>
+        // For an add-in without a row every string is empty, so Main can still trace it.
         public AddinProtInfo GetAddinProtInfo(AddinCommandName addinCommandName, string path)
         {
             string e = string.Empty;
-            AddinProtInfo addinProtInfo = new AddinProtInfo { Addin = addinCommandName, MarketingName = e, FullAddinName = e, ProtID = e, ProtDesc = e, ProtClsID = e, Path = e, TypeLibClsid = e, ProductKeyPrefix = e, ProductProtKey = e };
-            string[] row = GetRow(addinCommandName);
-            if (row != null)
+            // Enum.Parse also takes a number, which may have no row.
+            if ((addinCommandName <= AddinCommandName.Unknown) || ((int)addinCommandName >= addinTable.Length))
             {
-                addinProtInfo.MarketingName = row[0];
-                addinProtInfo.ProtClsID = row[1];
-                addinProtInfo.ProductKeyPrefix = row[2];
-                addinProtInfo.FullAddinName = addinProtInfo.ProtDesc = "SyteRen " + row[0];
-                addinProtInfo.ProtID = "SyteRen." + addinCommandName.ToString();
-                addinProtInfo.ProductProtKey = @"Software\SyteRen\" + addinCommandName.ToString();
-                addinProtInfo.Path = path;
+                return new AddinProtInfo { Addin = addinCommandName, MarketingName = e, FullAddinName = e, ProtID = e, ProtDesc = e, ProtClsID = e, Path = e, TypeLibClsid = e, ProductKeyPrefix = e, ProductProtKey = e };
             }
-            return addinProtInfo;
+            string[] row = addinTable[(int)addinCommandName];
+            return new AddinProtInfo
+            {
+                Addin = addinCommandName,
+                MarketingName = row[0],
+                FullAddinName = "SyteRen " + row[0],
+                ProtID = "SyteRen." + addinCommandName.ToString(),
+                ProtDesc = "SyteRen " + row[0],
+                ProtClsID = row[1],
+                Path = path,
+                ProductKeyPrefix = row[2],
+                ProductProtKey = @"Software\SyteRen\" + addinCommandName.ToString()
+            };
         }
 
         public void RegisterOrUnregister(Operation operation, AddinCommandName addinCommandName, AddinProtInfo addinProtInfo, string path)
@@ -70,7 +74,7 @@ namespace SyteRen
             {
                 SetLoadBehavior3(path);
             }
-            else if (!IsUnknown(operation, addinCommandName))
+            else if (!IsUnknown(operation, addinProtInfo))
             {
                 RegistryKey root = operation.ToString().EndsWith("PERUSER") ? Registry.CurrentUser : Registry.LocalMachine;
                 string loaderPath = System.IO.Path.Combine(path, "IxnenexLoader.dll");
@@ -109,15 +113,41 @@ namespace SyteRen
 
         public void Activate(Operation operation, AddinCommandName addinCommandName, AddinProtInfo addinProtInfo, string windowWidth, string windowHeight)
         {
+            if (IsUnknown(operation, addinProtInfo))
+            {
+                return;
+            }
+            using (ActivationForm activationForm = new ActivationForm(addinProtInfo, int.Parse(windowWidth), int.Parse(windowHeight)))
+            {
+                if (activationForm.ShowDialog() != DialogResult.OK)
+                {
+                    log.Log("@@@ SyteRen activation of " + addinProtInfo.MarketingName + " cancelled");
+                    return;
+                }
+                SetValues(Registry.CurrentUser, addinProtInfo.ProductProtKey, "ProductKey", activationForm.ProductKey);
+            }
+            log.Log("@@@ SyteRen " + addinProtInfo.MarketingName + " is activated");
         }
 
         public void Deactivate(Operation operation, AddinCommandName addinCommandName, AddinProtInfo addinProtInfo)
         {
+            if (IsUnknown(operation, addinProtInfo))
+            {
+                return;
+            }
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(addinProtInfo.ProductProtKey, true))
+            {
+                if ((key == null) || (key.GetValue("ProductKey") == null))
+                {
+                    log.Log("@@@ SyteRen " + addinProtInfo.MarketingName + " was not activated");
+                    return;
+                }
+                key.DeleteValue("ProductKey");
+            }
+            log.Log("@@@ SyteRen " + addinProtInfo.MarketingName + " is deactivated");
         }
 
-        /// <summary>
-        /// Main hands the CLSID on as the path; LoadBehavior is set wherever that add-in is registered.
-        /// </summary>
+        // Main hands the CLSID on as the path; LoadBehavior is set wherever that add-in is registered.
         private void SetLoadBehavior3(string protClsId)
         {
             AddinCommandName addinCommandName = (AddinCommandName)Math.Max(0, Array.FindIndex(addinTable, row => (row != null) && string.Equals(row[1], protClsId, StringComparison.OrdinalIgnoreCase)));
@@ -141,25 +171,16 @@ namespace SyteRen
             log.Log("@@@ SyteRen SetLoadBehavior3: " + addinCommandName.ToString() + ((where.Length == 0) ? " is not registered" : " LoadBehavior set to 3 in" + where));
         }
 
-        private bool IsUnknown(Operation operation, AddinCommandName addinCommandName)
+        private bool IsUnknown(Operation operation, AddinProtInfo addinProtInfo)
         {
-            bool unknown = (GetRow(addinCommandName) == null);
-            if (unknown)
+            if (addinProtInfo.ProtID.Length == 0)
             {
-                log.Log("@@@ SyteRen unknown add-in " + addinCommandName.ToString() + ", nothing done for " + operation.ToString());
+                log.Log("@@@ SyteRen unknown add-in " + addinProtInfo.Addin.ToString() + ", nothing done for " + operation.ToString());
             }
-            return unknown;
+            return addinProtInfo.ProtID.Length == 0;
         }
 
-        // Enum.Parse also takes a number, so a value without a row gets none.
-        private static string[] GetRow(AddinCommandName addinCommandName)
-        {
-            return ((int)addinCommandName < addinTable.Length) ? addinTable[Math.Max(0, (int)addinCommandName)] : null;
-        }
-
-        /// <summary>
-        /// Outlook hosts the add-ins whose names begin with Outlook, Word those with Word, Excel the rest.
-        /// </summary>
+        // Outlook hosts the add-ins whose names begin with Outlook, Word those with Word, Excel the rest.
         private static string GetOfficeAddinKey(AddinCommandName addinCommandName)
         {
             string addin = addinCommandName.ToString();
@@ -167,9 +188,7 @@ namespace SyteRen
             return @"Software\Microsoft\Office\" + host + @"\Addins\SyteRen." + addin;
         }
 
-        /// <summary>
-        /// Creates the key and sets each name that is followed by its value; an int is stored as a DWORD.
-        /// </summary>
+        // Creates the key and sets each name that is followed by its value; an int is stored as a DWORD.
         private static void SetValues(RegistryKey root, string keyName, params object[] namesAndValues)
         {
             using (RegistryKey key = root.CreateSubKey(keyName))

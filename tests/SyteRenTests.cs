@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.IO;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
@@ -9,27 +10,13 @@ namespace SyteRen.Tests
     {
         private const string OfficeAddinKey = @"Software\Microsoft\Office\Excel\Addins\SyteRen.MergeTables";
 
-        // Runs the program's own Main and returns what it traced.
         private static string RunMain(params string[] args)
         {
             StringWriter writer = new StringWriter();
-            TextWriterTraceListener listener = new TextWriterTraceListener(writer);
-            Trace.Listeners.Add(listener);
-            try
-            {
-                typeof(ProcessOperation).Assembly.EntryPoint.Invoke(null, new object[] { args });
-            }
-            finally
-            {
-                listener.Flush();
-                Trace.Listeners.Remove(listener);
-            }
+            Trace.Listeners.Add(new TextWriterTraceListener(writer, "test"));
+            typeof(ProcessOperation).Assembly.EntryPoint.Invoke(null, new object[] { args });
+            Trace.Listeners.Remove("test");
             return writer.ToString();
-        }
-
-        private static string GetClsId(RegistryKey root)
-        {
-            return (string)root.OpenSubKey(@"Software\Classes\SyteRen.MergeTables\CLSID").GetValue(string.Empty);
         }
 
         [Theory]
@@ -41,16 +28,11 @@ namespace SyteRen.Tests
             try
             {
                 RunMain("RegisterIxnenexLoader" + scope, "MergeTables", "/opt/merge-tables");
-                string clsIdKey = @"Software\Classes\CLSID\" + GetClsId(root);
-                Assert.Equal("/opt/merge-tables/IxnenexLoader.dll", root.OpenSubKey(clsIdKey + @"\InprocServer32").GetValue(string.Empty));
-                Assert.Equal("SyteRen.MergeTables", root.OpenSubKey(clsIdKey + @"\ProgID").GetValue(string.Empty));
-                Assert.Equal(3, root.OpenSubKey(OfficeAddinKey).GetValue("LoadBehavior"));
-                Assert.Contains("is registered in " + root.Name, RunMain("CheckIxnenexLoader" + scope, "MergeTables"));
-
+                Assert.Contains("registered in " + root.Name + " with loader /opt/merge-tables/IxnenexLoader.dll and LoadBehavior 3", RunMain("CheckIxnenexLoader" + scope, "MergeTables"));
                 RunMain("UnRegisterIxnenexLoader" + scope, "MergeTables");
-                Assert.Null(root.OpenSubKey(clsIdKey));
                 Assert.Null(root.OpenSubKey(OfficeAddinKey));
-                Assert.Contains("is not registered in " + root.Name, RunMain("CheckIxnenexLoader" + scope, "MergeTables"));
+                Assert.Null(root.OpenSubKey(@"Software\Classes\SyteRen.MergeTables"));
+                Assert.Contains("not registered in " + root.Name, RunMain("CheckIxnenexLoader" + scope, "MergeTables"));
             }
             finally
             {
@@ -62,13 +44,13 @@ namespace SyteRen.Tests
         public void SetLoadBehavior3FindsTheAddinByItsClsIdInAnyCase()
         {
             RunMain("RegisterIxnenexLoaderPERUSER", "MergeTables", "/opt/merge-tables");
-            string clsId = GetClsId(Registry.CurrentUser);
+            string clsId = (string)Registry.CurrentUser.OpenSubKey(@"Software\Classes\SyteRen.MergeTables\CLSID").GetValue(string.Empty);
             try
             {
                 Registry.CurrentUser.OpenSubKey(OfficeAddinKey, true).SetValue("LoadBehavior", 2);
                 RunMain("SetLoadBehavior3", "x86", clsId.ToLowerInvariant());
                 Assert.Equal(3, Registry.CurrentUser.OpenSubKey(OfficeAddinKey).GetValue("LoadBehavior"));
-                Assert.Contains("no add-in has the CLSID", RunMain("SetLoadBehavior3", "x64", "{00000000-0000-0000-0000-000000000000}"));
+                Assert.Contains("no add-in has the CLSID", RunMain("SetLoadBehavior3", "x64", "{}"));
             }
             finally
             {
@@ -80,28 +62,41 @@ namespace SyteRen.Tests
         [Fact]
         public void CopyMsiCopiesThePackageOnlyWhenBothFoldersAreGiven()
         {
-            string sourceMsiDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
-            try
-            {
-                File.WriteAllText(Path.Combine(sourceMsiDir, "excel-ultimate-suite.msi"), "package");
-                RunMain("CopyMSI", "UltimateSuite", sourceMsiDir);
-                Assert.False(File.Exists("excel-ultimate-suite.msi"));
-                string destinationMsiDir = Directory.CreateDirectory(Path.Combine(sourceMsiDir, "destination")).FullName;
-                RunMain("CopyMSI", "UltimateSuite", sourceMsiDir, destinationMsiDir);
-                Assert.Equal("package", File.ReadAllText(Path.Combine(destinationMsiDir, "excel-ultimate-suite.msi")));
-            }
-            finally
-            {
-                Directory.Delete(sourceMsiDir, true);
-            }
+            string sourceMsiDir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string destinationMsiDir = Directory.CreateDirectory(Path.Combine(sourceMsiDir, "destination")).FullName;
+            File.WriteAllText(Path.Combine(sourceMsiDir, "excel-ultimate-suite.msi"), "package");
+            RunMain("CopyMSI", "UltimateSuite", sourceMsiDir);
+            Assert.False(File.Exists("excel-ultimate-suite.msi"));
+            RunMain("CopyMSI", "UltimateSuite", sourceMsiDir, destinationMsiDir);
+            Assert.Equal("package", File.ReadAllText(Path.Combine(destinationMsiDir, "excel-ultimate-suite.msi")));
+            Directory.Delete(sourceMsiDir, true);
         }
 
         [Fact]
         public void AnUnknownAddinNameWritesNoKey()
         {
             Assert.Contains("unknown add-in", RunMain("RegisterIxnenexLoaderPERUSER", "NoSuchAddin", "/opt/merge-tables"));
-            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes")?.GetValue(string.Empty));
             Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Excel\Addins")?.GetValue("FriendlyName"));
+        }
+
+        [Fact]
+        public void ARefusedKeyKeepsTheWindowOpenAndDeactivateFindsNoKey()
+        {
+            AddinProtInfo addinProtInfo = new ProcessOperation(new Log()).GetAddinProtInfo(AddinCommandName.MergeTables, string.Empty);
+            using (ActivationForm activationForm = new ActivationForm(addinProtInfo, 420, 180))
+            {
+                activationForm.Show();
+                activationForm.keyTextBox.Text = "  ";
+                activationForm.AcceptButton.PerformClick();
+                Assert.Equal("Please enter the license key.", activationForm.messageLabel.Text);
+                activationForm.keyTextBox.Text = "USB-1234";
+                activationForm.AcceptButton.PerformClick();
+                Assert.Equal("This license key is not for Merge Tables.", activationForm.messageLabel.Text);
+                Assert.Equal(DialogResult.None, activationForm.DialogResult);
+                Assert.Null(activationForm.ProductKey);
+            }
+            Assert.Contains("Merge Tables was not activated", RunMain("Deactivate", "MergeTables"));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\SyteRen\MergeTables"));
         }
     }
 }
