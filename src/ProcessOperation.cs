@@ -80,7 +80,7 @@ namespace SyteRen
                 string loaderPath = System.IO.Path.Combine(path, "IxnenexLoader.dll");
                 string protIdKey = @"Software\Classes\" + addinProtInfo.ProtID;
                 string clsIdKey = @"Software\Classes\CLSID\" + addinProtInfo.ProtClsID;
-                string officeAddinKey = GetOfficeAddinKey(addinCommandName);
+                string officeAddinKey = GetOfficeAddinKey(addinProtInfo);
                 if (operation.ToString().StartsWith("Register"))
                 {
                     SetValues(root, protIdKey, string.Empty, addinProtInfo.ProtDesc);
@@ -156,10 +156,11 @@ namespace SyteRen
                 log.Log("@@@ SyteRen SetLoadBehavior3: no add-in has the CLSID " + protClsId);
                 return;
             }
+            string officeAddinKey = GetOfficeAddinKey(GetAddinProtInfo(addinCommandName, string.Empty));
             string where = string.Empty;
             foreach (RegistryKey root in new[] { Registry.CurrentUser, Registry.LocalMachine })
             {
-                using (RegistryKey key = root.OpenSubKey(GetOfficeAddinKey(addinCommandName), true))
+                using (RegistryKey key = root.OpenSubKey(officeAddinKey, true))
                 {
                     if (key != null)
                     {
@@ -181,11 +182,11 @@ namespace SyteRen
         }
 
         // Outlook hosts the add-ins whose names begin with Outlook, Word those with Word, Excel the rest.
-        private static string GetOfficeAddinKey(AddinCommandName addinCommandName)
+        private static string GetOfficeAddinKey(AddinProtInfo addinProtInfo)
         {
-            string addin = addinCommandName.ToString();
+            string addin = addinProtInfo.Addin.ToString();
             string host = addin.StartsWith("Outlook") ? "Outlook" : (addin.StartsWith("Word") ? "Word" : "Excel");
-            return @"Software\Microsoft\Office\" + host + @"\Addins\SyteRen." + addin;
+            return @"Software\Microsoft\Office\" + host + @"\Addins\" + addinProtInfo.ProtID;
         }
 
         // Creates the key and sets each name that is followed by its value; an int is stored as a DWORD.

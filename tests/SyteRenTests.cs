@@ -76,7 +76,7 @@ namespace SyteRen.Tests
         public void AnUnknownAddinNameWritesNoKey()
         {
             Assert.Contains("unknown add-in", RunMain("RegisterIxnenexLoaderPERUSER", "NoSuchAddin", "/opt/merge-tables"));
-            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Office\Excel\Addins\SyteRen.Unknown"));
+            Assert.Null(Registry.CurrentUser.OpenSubKey(@"Software\Classes")?.GetValue(string.Empty));
         }
 
         [Fact]
