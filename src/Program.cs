@@ -127,11 +127,11 @@ namespace SyteRen
                             path = string.Empty;
                         }
                     }
-                    System.Diagnostics.Trace.WriteLine("@@@ SyteRen after get path " + path.ToString());
+                    System.Diagnostics.Trace.WriteLine("@@@ SyteRen after get path " + path);
                     // Runs even when the command name fell back to Unknown, so the lookup receives
                     // whatever was parsed.
                     AddinProtInfo addinProtInfo = processOperation.GetAddinProtInfo(addinCommandName, path);
-                    System.Diagnostics.Trace.WriteLine("@@@ SyteRen after get addinProtInfo " + addinProtInfo.FullAddinName.ToString());
+                    System.Diagnostics.Trace.WriteLine("@@@ SyteRen after get addinProtInfo " + addinProtInfo.FullAddinName);
 
                     if (operation == Operation.Deactivate)
                     {
