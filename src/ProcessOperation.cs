@@ -43,11 +43,11 @@ namespace SyteRen
         // For an add-in without a row every string is empty, so Main can still trace it.
         public AddinProtInfo GetAddinProtInfo(AddinCommandName addinCommandName, string path)
         {
-            string e = string.Empty;
+            string empty = string.Empty;
             // Enum.Parse also takes a number, which may have no row.
             if ((addinCommandName <= AddinCommandName.Unknown) || ((int)addinCommandName >= addinTable.Length))
             {
-                return new AddinProtInfo { Addin = addinCommandName, MarketingName = e, FullAddinName = e, ProtID = e, ProtDesc = e, ProtClsID = e, Path = e, TypeLibClsid = e, ProductKeyPrefix = e, ProductProtKey = e };
+                return new AddinProtInfo { Addin = addinCommandName, MarketingName = empty, FullAddinName = empty, ProtID = empty, ProtDesc = empty, ProtClsID = empty, Path = empty, TypeLibClsid = empty, ProductKeyPrefix = empty, ProductProtKey = empty };
             }
             string[] row = addinTable[(int)addinCommandName];
             return new AddinProtInfo
